@@ -109,7 +109,7 @@ namespace KeysLib
 
         public void SaveLocalEncryptedCollections(string strPath, KeysCollection keys, HashesCollection hashes)
         {
-            Serialize(keyOfEntropy, new object[] { keys, hashes }, strPath);
+            SaveRemoteCollections(keys, hashes, strPath, keyOfEntropy);
         }
 
         public void SaveRemoteCollections(KeysCollection keys, HashesCollection hashes, string strDestinationPath, SymmetricKey key)
