@@ -103,14 +103,14 @@ namespace CyreZo
                 Marshal.Copy((IntPtr)((int)ptrSource + intOffset), arrChars, 0, intBytesToGet);
                 strData = System.Text.Encoding.Unicode.GetString(arrChars, 0, arrChars.Length);
             }
-            if (strData.Length > 0)
+            if (strData.IndexOf('\0') >= 0)
                 strData = strData.Substring(0, strData.IndexOf('\0'));
 
             return strData;
         }
         public static string getASCIIString(IntPtr ptrSource, int intOffset, int intCharsToGet)
         {
-            int intBytesToGet = intCharsToGet * 2;
+            int intBytesToGet = intCharsToGet;
             byte[] arrChars = new byte[intBytesToGet];
             string strData = "";
 
@@ -119,7 +119,7 @@ namespace CyreZo
                 Marshal.Copy((IntPtr)((int)ptrSource + intOffset), arrChars, 0, intBytesToGet);
                 strData = System.Text.Encoding.ASCII.GetString(arrChars, 0, arrChars.Length);
             }
-            if (strData.Length > 0)
+            if (strData.IndexOf('\0') >= 0)
                 strData = strData.Substring(0, strData.IndexOf('\0'));
 
             return strData;

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
 using System.Text;
@@ -139,6 +141,26 @@ namespace Security.Tests
 
             Assert.False(encDec.Handler.Keys.Contains("Foreign"));
             Assert.True(encDec.Handler.Keys.Contains(EncDecHandler.STR_KEY_FOR_APPDATA));
+        }
+
+        // Adapter fields are read as the machine ID's GetAdaptersInfo records give them
+        [Fact]
+        public void StringFieldsFilledToTheirSizeAreReadWithinThem()
+        {
+            Assembly security = typeof(EncDecHandler).Assembly;
+            Type win32 = security.GetType("CyreZo.ECWin32Lib"), marshal = security.GetType("CyreZo.MarshalPtr");
+            IntPtr ptrField = (IntPtr)win32.GetMethod("AllocateMemory").Invoke(null, new object[] { 32u });
+            try
+            {
+                Marshal.Copy(Encoding.ASCII.GetBytes("255.255.255.255.255.255.255.255."), 0, ptrField, 32);
+                Assert.Equal("255.255.255.255.", marshal.GetMethod("getASCIIString").Invoke(null, new object[] { ptrField, 0, 16 }));
+                Marshal.Copy(Encoding.Unicode.GetBytes("255.255.255.255."), 0, ptrField, 32);
+                Assert.Equal("255.255.255.255.", marshal.GetMethod("getUnicodeString").Invoke(null, new object[] { ptrField, 0, 16 }));
+            }
+            finally
+            {
+                win32.GetMethod("DeallocateMemory").Invoke(null, new object[] { ptrField });
+            }
         }
     }
 }
