@@ -96,7 +96,7 @@ namespace CyreZo
                         {
                             myAdapterInfo = new IP_ADAPTER_INFO(ptrAdapterInfo);
 
-                            if (strMAC.Length == 0 && myAdapterInfo.Type == (uint)ECWin32Lib.MIB_IF_TYPE_ETHERNET)
+                            if (strMAC.Length == 0 && myAdapterInfo.Type == ECWin32Lib.MIB_IF_TYPE_ETHERNET)
                             {
                                 strMAC = getMACString(myAdapterInfo.Address, myAdapterInfo.AddressLength);
                             }

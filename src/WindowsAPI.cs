@@ -43,7 +43,7 @@ namespace CyreZo
         
         public static IntPtr AllocateMemory(uint uintSize)
         {
-            return LocalAlloc((uint)LPTR, uintSize);
+            return LocalAlloc(LPTR, uintSize);
         }
         public static void DeallocateMemory(IntPtr ptrSource)
         {
