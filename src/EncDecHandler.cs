@@ -64,7 +64,7 @@ namespace CyreZo
         // Determines what entropy to associate with the license handler
         private byte[] getEntropy()
         {
-            byte[] arrBytes = new byte[4];
+            byte[] arrBytes;
             
             try
             {
@@ -107,8 +107,8 @@ namespace CyreZo
         #region Local Keys Loading/Setting Routines
         private void loadDefaultCollections(string pathOfCollections, bool plain)
         {
-            KeysCollection colKeys = new KeysCollection();
-            HashesCollection colHashes = new HashesCollection();
+            KeysCollection colKeys;
+            HashesCollection colHashes;
 
             if (plain == false)
                 handler.LoadLocalEncryptedCollections(pathOfCollections, out colKeys, out colHashes);
